@@ -58,7 +58,7 @@ namespace RepeatableResearch
             Listing_Standard listing = new Listing_Standard();
             listing.Begin(inRect);
 
-            // 1) Adjustable increment per repeatable research
+            // Adjustable increment per repeatable research
 
             listing.Label("Permanent research bonus per level:");
             listing.Label($"  Current: {Settings.permanentBonusPerLevel * 100f:0}% per level");
@@ -74,7 +74,7 @@ namespace RepeatableResearch
 
             listing.GapLine();
 
-            // 2) Reset progress and bonuses (current colony only)
+            // Reset progress and bonuses (current colony only)
 
             listing.Label("Utilities (current colony only):");
             if (listing.ButtonText("Reset repeatable research progress and bonuses"))

@@ -87,11 +87,11 @@ namespace RepeatableResearch
             if (comp == null)
                 return;
 
-            // 1) Increment the repeatable level for this project
+            // Increment the repeatable level for this project
             comp.IncrementLevel(proj);
 
-            // 2) Apply tiny permanent bonus
-            //    Returns true if a stat hit its cap and the project should stay capped.
+            // Apply tiny permanent bonus
+            // Returns true if a stat hit its cap and the project should stay capped.
             bool capReached = ApplyPermanentBonus(comp, proj);
 
             // Vanilla FinishProject left the project at 100% progress.
